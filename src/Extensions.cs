@@ -10,7 +10,7 @@ namespace ALDEFEN.MinID.Cmd
     {
         /// <summary>
         /// Reparses the element into a fresh document so it is saved as its own root with
-        /// indentation; the writer is never closed here, so output relies on process exit to flush.
+        /// indentation.
         /// </summary>
         public static void SaveFormatted(this XmlElement xmlElement, string filename)
         {
@@ -21,6 +21,7 @@ namespace ALDEFEN.MinID.Cmd
                 Formatting = Formatting.Indented
             };
             doc.Save(xtw);
+            xtw.Close();
         }
     }
 }

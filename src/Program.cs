@@ -87,13 +87,9 @@ namespace ALDEFEN.MinID.Cmd
                     Console.WriteLine("* Certificate... OK");
                     Console.WriteLine("--: " + certificate.Thumbprint);
 
-                    // The SPMETA template must carry an element whose ID equals sid, because the
-                    // signature reference points to "#" + sid.
-                    SignXmlFile(string.Format(Resources.SPMETA, entityId, hostname, appPath, protocol, sid, sloPath, consumerPath), sid, signedFile, certificate);
+                    File.WriteAllText(signedFile, string.Format(Resources.SPMETA, entityId, hostname, appPath, protocol, sid, sloPath, consumerPath));
 
-                    Console.WriteLine("* File signature... OK");
-
-                    // Each call inserts after the first child, so the signing descriptor, added
+                    // Each call inserts before the first child, so the signing descriptor, added
                     // last, ends up before the encryption one.
                     AddKeyDescriptor(signedFile, "encryption", certificate);
                     AddKeyDescriptor(signedFile, "signing", certificate);
@@ -103,9 +99,15 @@ namespace ALDEFEN.MinID.Cmd
                     var xmlDoc = new XmlDocument();
                     xmlDoc.Load(signedFile);
 
-                    // Reformatting runs after signing and adds whitespace inside the signed
-                    // element, which may change what exclusive canonicalization digests.
+                    // Reformatting runs before signing, so the signature covers the KeyDescriptors
+                    // and the indentation as they are written.
                     xmlDoc.DocumentElement.SaveFormatted(signedFile);
+
+                    // The SPMETA template must carry an element whose ID equals sid, because the
+                    // signature reference points to "#" + sid.
+                    SignXmlFile(File.ReadAllText(signedFile), sid, signedFile, certificate);
+
+                    Console.WriteLine("* File signature... OK");
 
                     Console.WriteLine($"* Signed file ({signedFile}) created... OK");
 
@@ -158,6 +160,8 @@ namespace ALDEFEN.MinID.Cmd
                 collection = store.Certificates.Cast<X509Certificate2>();
 
                 exporter = collection.FirstOrDefault(a => a.Thumbprint?.Equals(thumbprint, StringComparison.CurrentCultureIgnoreCase) ?? false);
+
+                store.Close();
             }
 
             if (exporter == null && !allowNull)
@@ -184,9 +188,9 @@ namespace ALDEFEN.MinID.Cmd
             descriptor.AppendChild(keyInfo);
             keyInfo.AppendChild(node);
 
-            // Placed after that element's first child, which is the Signature inserted by
-            // SignXmlFile.
-            xmlDoc.DocumentElement.FirstChild.InsertAfter(descriptor, xmlDoc.DocumentElement.FirstChild.FirstChild);
+            // Placed before that element's first child; SignXmlFile later inserts the Signature
+            // before both descriptors.
+            xmlDoc.DocumentElement.FirstChild.InsertBefore(descriptor, xmlDoc.DocumentElement.FirstChild.FirstChild);
 
             xmlDoc.Save(signedfilename);
         }
@@ -210,8 +214,8 @@ namespace ALDEFEN.MinID.Cmd
             // Get the private key of the certificate.
             AsymmetricAlgorithm key = cer.PrivateKey;
 
-            // Create a new XML document.
-            var doc = new XmlDocument();
+            // Create a new XML document; whitespace is kept, as it is part of what is signed.
+            var doc = new XmlDocument { PreserveWhitespace = true };
 
             // Load the XML.
             doc.LoadXml(xml);
@@ -253,11 +257,10 @@ namespace ALDEFEN.MinID.Cmd
             var keyInfo = doc.CreateElement("KeyInfo", "http://www.w3.org/2000/09/xmldsig#");
             keyInfo.AppendChild(doc.ImportNode(GetKeyinfo(cer), true));
             node.AppendChild(keyInfo);
-            // The signature becomes the first child of the root's first child, which must
-            // therefore be an element.
-            doc.DocumentElement.FirstChild.InsertBefore(node, doc.DocumentElement.FirstChild.FirstChild);
+            // The signature becomes the first child of the root's first child element.
+            doc.DocumentElement.SelectSingleNode("*").InsertBefore(node, doc.DocumentElement.SelectSingleNode("*").FirstChild);
 
-            // Drops the declaration so the written file starts at the root element.
+            // Drops the declaration, so the written file has none.
             if (doc.FirstChild is XmlDeclaration)
             {
                 doc.RemoveChild(doc.FirstChild);
@@ -278,8 +281,8 @@ namespace ALDEFEN.MinID.Cmd
         /// </summary>
         public static bool VerifyXmlFile(string Name, AsymmetricAlgorithm Key)
         {
-            // Create a new XML document.
-            var doc = new XmlDocument();
+            // Create a new XML document; whitespace is kept, as it is part of what is signed.
+            var doc = new XmlDocument { PreserveWhitespace = true };
 
             // Load the XML file.
             doc.Load(Name);

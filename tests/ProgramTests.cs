@@ -67,6 +67,8 @@ namespace ALDEFEN.MinID.Cmd.Tests
             Assert.Equal("www.mysite.example_myapp", meta.DocumentElement.GetAttribute("entityID"));
             Assert.Equal("_www_mysite_example_myapp", meta.DocumentElement.GetAttribute("ID"));
 
+            Assert.True(Program.VerifyXmlFile("Signed/www.mysite.example_myapp_sp_Meta.xml", new X509Certificate2(Pfx, Password).PublicKey.Key));
+
             var descriptor = meta.DocumentElement["SPSSODescriptor", Metadata];
             var certificate = Convert.ToBase64String(new X509Certificate2(Pfx, Password).RawData);
             Assert.Equal("Signature", descriptor.ChildNodes[0].LocalName);
