@@ -148,26 +148,26 @@ namespace ALDEFEN.MinID.Cmd
 
             var collection = store.Certificates.Cast<X509Certificate2>();
 
-            var exporter = collection.FirstOrDefault(a => a.Thumbprint?.Equals(thumbprint, StringComparison.CurrentCultureIgnoreCase) ?? false);
+            var certificate = collection.FirstOrDefault(a => a.Thumbprint?.Equals(thumbprint, StringComparison.CurrentCultureIgnoreCase) ?? false);
 
             store.Close();
 
-            if (exporter == null)
+            if (certificate == null)
             {
                 store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadOnly);
 
                 collection = store.Certificates.Cast<X509Certificate2>();
 
-                exporter = collection.FirstOrDefault(a => a.Thumbprint?.Equals(thumbprint, StringComparison.CurrentCultureIgnoreCase) ?? false);
+                certificate = collection.FirstOrDefault(a => a.Thumbprint?.Equals(thumbprint, StringComparison.CurrentCultureIgnoreCase) ?? false);
 
                 store.Close();
             }
 
-            if (exporter == null && !allowNull)
+            if (certificate == null && !allowNull)
                 throw new Exception("Could not find certificate, thumbprint: " + thumbprint);
 
-            return exporter;
+            return certificate;
         }
 
         /// <summary>
