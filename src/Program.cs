@@ -197,11 +197,7 @@ namespace ALDEFEN.MinID.Cmd
 
         private static XmlElement GetKeyinfo(X509Certificate cer)
         {
-            var dataclass = new KeyInfoX509Data(cer);
-
-            var element = dataclass.GetXml();
-
-            return element;
+            return new KeyInfoX509Data(cer).GetXml();
         }
 
         /// <summary>
